@@ -68,6 +68,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 		[Description("4.0 Touch Screen Controller")]
 		TSCG310,
         [Description("LCQ-LN")]
-        LCQLN
+        LCQLN,
+        DeterminedCore
     }
 }

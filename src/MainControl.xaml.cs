@@ -11,8 +11,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using TALDEZA.LanviNix.Discovery;
-using TALDEZA.LanviNix.Design;
-using TALDEZA.LanviNix.Design.Elements.Cameras;
 
 namespace TALDEZA.LanviNix.DeviceConfigurator
 {
@@ -294,7 +292,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             {
                 if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove)
                 {
-                    foreach (TALDEZA.LanviNix.Design.Elements.DeviceInfo oldItem in e.OldItems.OfType<TALDEZA.LanviNix.Design.Elements.DeviceInfo>().ToList())
+                    foreach (DeviceInfo oldItem in e.OldItems.OfType<DeviceInfo>().ToList())
                     {
                         // Clearing the selection raises SelectionChanged with null, which hides
                         // the editors but keeps _LastSelectedName.
@@ -307,7 +305,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
                 if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
                 {
-                    foreach (TALDEZA.LanviNix.Design.Elements.DeviceInfo newItem in e.NewItems.OfType<TALDEZA.LanviNix.Design.Elements.DeviceInfo>())
+                    foreach (DeviceInfo newItem in e.NewItems.OfType<DeviceInfo>())
                     {
                         // Selecting here reopens the page for the returning device. If several new
                         // items share the name, the last one wins.
@@ -326,7 +324,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
         private void _List_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            var info = _List.SelectedItem as TALDEZA.LanviNix.Design.Elements.DeviceInfo;
+            var info = _List.SelectedItem as DeviceInfo;
             OpenDeviceInfoPage(info);
         }
 
@@ -335,7 +333,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         /// editor, even a USB camera. A USB camera with an address gets the link page, and every
         /// other device gets the web page.
         /// </summary>
-        public void OpenDeviceInfoPage(TALDEZA.LanviNix.Design.Elements.DeviceInfo info)
+        public void OpenDeviceInfoPage(DeviceInfo info)
         {
             try
             {
@@ -360,7 +358,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                         )
                         );
                     }
-                    else if (info.DeviceType == TALDEZA.LanviNix.Design.Elements.DeviceTypeMetadata.USBCameraType)
+                    else if (info.DeviceType == DeviceType.IOUsbBridge)
                     {
                         Dispatcher.BeginInvoke(new Action
                         (
@@ -473,7 +471,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         {
             if (_imageRefreshTimer.Tag != null)
             {
-                (_imageRefreshTimer.Tag as TALDEZA.LanviNix.Design.Elements.DeviceInfo).RefreshImage();
+                (_imageRefreshTimer.Tag as DeviceInfo).RefreshImage();
             }
         }
 

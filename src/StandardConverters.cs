@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using TALDEZA.LanviNix.Discovery;
-using TALDEZA.LanviNix.Storage;
 using System;
 using System.Linq;
 using System.Windows;
