@@ -526,12 +526,27 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
         Point _mouseToolTipPoint = new Point(0.0, 0.0);
 
+        private ArrowImagePreviewToolTip _cameraPreview;
+
+        /// <summary>
+        /// A camera's row shows its snapshot preview in the MainControl's adorner layer while its
+        /// tooltip is open.
+        /// </summary>
         private void CameraToolTip_Opened(object sender, ToolTipEventArgs e)
         {
+            var row = sender as FrameworkElement;
+            var info = row?.DataContext as DeviceInfo;
+            if (info != null && info.DeviceType == DeviceType.NetworkedCamera)
+            {
+                _cameraPreview?.Stop();
+                _cameraPreview = new ArrowImagePreviewToolTip(row, this, info);
+            }
         }
 
         private void CameraToolTip_Closed(object sender, ToolTipEventArgs e)
         {
+            _cameraPreview?.Stop();
+            _cameraPreview = null;
         }
     }
 }
