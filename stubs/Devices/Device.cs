@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -100,9 +101,20 @@ namespace TALDEZA.LanviNix.Devices
             }
         }
 
+        /// <summary>
+        /// The paths that ask for the password, as the library sends it: changes and protected
+        /// reads. Status, id mode, cards, pages, zones, stream statistics and snapshots are open.
+        /// </summary>
+        private static readonly HashSet<string> _Protected = new HashSet<string>
+        {
+            "cgi-bin/network_configuration_xml", "cgi-bin/hardware_id", "cgi-bin/feature_keys_xml", "cgi-bin/feature_key_add", "cgi-bin/operation_mode",
+            "cgi-bin/time", "cgi-bin/ntp_configuration_xml", "cgi-bin/system_state", "cgi-bin/device-reboot", "cgi-bin/password_set",
+        };
+
         private bool Authorized(HttpRequest request)
         {
-            if (string.IsNullOrEmpty(Password))
+            var identify = request.Method == "POST" && (request.Path == "cgi-bin/id_mode" || request.Path == "taldeza-api/id-mode");
+            if (string.IsNullOrEmpty(Password) || !(identify || _Protected.Contains(request.Path)))
             {
                 return true;
             }
@@ -142,17 +154,17 @@ namespace TALDEZA.LanviNix.Devices
                         IdMode = r.BodyText.Contains("true");
                     }
                     return HttpResponse.Text($"{{ \"on\":{(IdMode ? "true" : "false")} }}", "application/json");
-                case "cgi-bin/id_mode" when !IsCamera:
+                case "cgi-bin/id_mode":
                     if (post && r.Query.TryGetValue("mode", out var mode))
                     {
                         IdMode = mode == "on";
                     }
                     return HttpResponse.Text($"mode={(IdMode ? "on" : "off")}\r\n");
-                case "cgi-bin/status_xml" when !IsCamera:
+                case "cgi-bin/status_xml":
                     return Xml(Status());
                 case "iocards.xml" when _Cards.Count > 0:
                     return Xml(new XElement("iocards", _Cards.Select((type, i) => new XElement("iocard", new XElement("slot", i + 1), new XElement("type", type)))));
-                case "cgi-bin/network_configuration_xml" when !IsCamera:
+                case "cgi-bin/network_configuration_xml":
                     if (post)
                     {
                         _NetworkConfiguration = XDocument.Load(new MemoryStream(r.Body));
@@ -174,21 +186,21 @@ namespace TALDEZA.LanviNix.Devices
                         OperationMode = operation;
                     }
                     return HttpResponse.Text(OperationMode + "\r\n");
-                case "cgi-bin/time" when !IsCamera:
+                case "cgi-bin/time":
                     if (post)
                     {
                         var sent = XDocument.Load(new MemoryStream(r.Body)).Root;
                         if (sent.Element("date") != null)
                         {
-                            _ClockOffset = DateTime.ParseExact((string)sent.Element("date"), "yyyy/MM/dd HH:mm:ss", null) - DateTime.Now;
+                            _ClockOffset = DateTime.ParseExact((string)sent.Element("date"), "yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture) - DateTime.Now;
                         }
                         if (sent.Element("timezone") != null)
                         {
                             _TimeZone = (string)sent.Element("timezone");
                         }
                     }
-                    return Xml(new XElement("time", new XElement("date", (DateTime.Now + _ClockOffset).ToString("yyyy/MM/dd HH:mm:ss")), new XElement("timezone", _TimeZone)));
-                case "cgi-bin/ntp_configuration_xml" when !IsCamera:
+                    return Xml(new XElement("time", new XElement("date", (DateTime.Now + _ClockOffset).ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture)), new XElement("timezone", _TimeZone)));
+                case "cgi-bin/ntp_configuration_xml":
                     if (post)
                     {
                         var sent = XDocument.Load(new MemoryStream(r.Body)).Root;
@@ -196,18 +208,18 @@ namespace TALDEZA.LanviNix.Devices
                         _NtpServers = sent.Elements("server").Select(s => (string)s).ToList();
                     }
                     return Xml(new XElement("ntp_configuration", new XElement("enabled", _NtpEnabled ? "yes" : "no"), _NtpServers.Select(s => new XElement("server", s))));
-                case "zoneinfo.xml" when _HasZoneInfo && !IsCamera:
+                case "zoneinfo.xml" when _HasZoneInfo:
                     return Xml(new XElement("timezone_info",
                         Zone("America", "Chicago", "US", "United States", "Central Time", "America/Chicago"),
                         Zone("Europe", "Berlin", "DE", "Germany", "", "Europe/Berlin"),
                         Zone("Asia", "Tokyo", "JP", "", "", "Asia/Tokyo")));
-                case "cgi-bin/system_state" when !IsCamera:
+                case "cgi-bin/system_state":
                     return new HttpResponse { ContentType = "application/octet-stream", Body = LogArchive() };
-                case "cgi-bin/device-reboot" when !IsCamera:
+                case "cgi-bin/device-reboot":
                     _Booted = DateTime.Now;
                     IdMode = false;
                     return HttpResponse.Text("Rebooting\r\n");
-                case "cgi-bin/password_set" when !IsCamera:
+                case "cgi-bin/password_set":
                     r.Query.TryGetValue("password1", out var first);
                     r.Query.TryGetValue("password2", out var second);
                     if (first != second)
@@ -216,7 +228,7 @@ namespace TALDEZA.LanviNix.Devices
                     }
                     Password = first ?? "";
                     return HttpResponse.Text("Password set");
-                case "cgi-bin/stream_stats_xml" when !IsCamera:
+                case "cgi-bin/stream_stats_xml":
                     var seconds = (long)(DateTime.Now - _Booted).TotalSeconds;
                     return Xml(new XElement("stream_stats",
                         Stream("AES67 Tx 1", "transmit", "active", "1536", seconds * 1000, 0),

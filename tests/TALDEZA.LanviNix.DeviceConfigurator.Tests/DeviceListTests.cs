@@ -43,15 +43,10 @@ namespace TALDEZA.LanviNix.DeviceConfigurator.Tests
                 Assert.Equal("Touch Screen Controllers", device("tsc-80-g2").DeviceCategory);
                 Assert.Equal("Cameras", device(_Devices.StandIn.Devices.Single(d => d.IsCamera).Id).DeviceCategory);
 
-                // The one with a password answers 401 to the unauthenticated poll.
-                var open = browser.Devices.Where(d => d.Id != "core-110f").ToList();
-                await DevicesFixture.WaitUntil(() => open.All(d => d.State == State.Ok && d.Status != null) && device("ioframe-1").Cards != null);
+                await DevicesFixture.WaitUntil(() => browser.Devices.All(d => d.State == State.Ok && d.Status != null) && device("ioframe-1").Cards != null);
                 Assert.Equal(new[] { "Slot 1", "Slot 2", "Slot 3" }, device("ioframe-1").Cards.Select(c => c.Name));
                 Assert.Equal("AES3", device("ioframe-1").Cards[2].Type);
                 Assert.Equal("core-510i", device("core-510i").Status.Name);
-                await DevicesFixture.WaitUntil(() => device("core-110f").ErrorString != null);
-                Assert.Contains("401", device("core-110f").ErrorString);
-                Assert.NotEqual(State.Ok, device("core-110f").State);
 
                 var ioFrame = _Devices.StandIn["ioframe-1"];
                 ioFrame.Stop();
