@@ -195,19 +195,30 @@ namespace TALDEZA.LanviNix.Discovery
             return string.Equals(a.Trim('.'), b.Trim('.'), StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// A new service is added. A known one whose host name or set of addresses changed is
+        /// replaced: Remove for the old, then Add for the new.
+        /// </summary>
         private void Seen(Service service, int protocol)
         {
-            bool added;
+            Service old;
+            bool changed;
             lock (_Lock)
             {
-                added = !_Services.ContainsKey(service.Id);
-                if (added)
+                _Services.TryGetValue(service.Id, out old);
+                changed = old == null || !string.Equals(old.HostName, service.HostName, StringComparison.OrdinalIgnoreCase)
+                    || !new HashSet<string>(old.Ips).SetEquals(service.Ips);
+                if (changed)
                 {
                     _Services[service.Id] = service;
                 }
                 _LastSeen[service.Id] = Tuple.Create(protocol, DateTime.UtcNow);
             }
-            if (added)
+            if (changed && old != null)
+            {
+                Raise(ServiceChangeEventArgs.Changes.Remove, old);
+            }
+            if (changed)
             {
                 Raise(ServiceChangeEventArgs.Changes.Add, service);
             }

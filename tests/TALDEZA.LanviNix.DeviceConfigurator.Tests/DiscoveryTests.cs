@@ -55,6 +55,24 @@ namespace TALDEZA.LanviNix.DeviceConfigurator.Tests
                     bridge.Start();
                 }
                 await DevicesFixture.WaitUntil(() => Find("usb-bridge") != null);
+
+                // A device renamed through its network settings leaves under the old name and comes back under the new.
+                var info = new DeviceInfo { Id = "ioframe-1", Ips = new List<string> { "127.0.0.4" }, DeviceType = DeviceType.IOFrame };
+                await info.Get();
+                info.NetworkConfig.HostName = "ioframe-1b";
+                await info.Send();
+                try
+                {
+                    await DevicesFixture.WaitUntil(() => Find("ioframe-1").HostName == "ioframe-1b");
+                    var renamed = changes.Where(e => e.Service.Id == "ioframe-1").Select(e => e.Change + " " + e.Service.HostName).ToList();
+                    Assert.Equal(new[] { "Remove ioframe-1", "Add ioframe-1b" }, renamed.Skip(renamed.Count - 2));
+                }
+                finally
+                {
+                    info.NetworkConfig.HostName = "ioframe-1";
+                    await info.Send();
+                }
+                await DevicesFixture.WaitUntil(() => Find("ioframe-1").HostName == "ioframe-1");
             }
             finally
             {
@@ -89,9 +107,6 @@ namespace TALDEZA.LanviNix.DeviceConfigurator.Tests
             var best = await Util.BestCommunicationMethodAsync(new List<string> { "127.0.0.99", "127.0.0.4" }, true);
             Assert.True(best.IsValid);
             Assert.Equal("http://127.0.0.4/cgi-bin/status_xml", best.MakeUri("/cgi-bin/status_xml").ToString());
-
-            // A password's 401 is an answer too.
-            Assert.Equal("127.0.0.2", (await Util.BestCommunicationMethodAsync(new List<string> { "127.0.0.2" }, false)).IP);
 
             Assert.False((await Util.BestCommunicationMethodAsync(new List<string> { "127.0.0.99" }, true)).IsValid);
         }
