@@ -310,7 +310,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
 
     public bool HasOperationMode {
       get {
-        return true;
+        return DeviceInfo != null && DeviceInfo.HasOperationMode;
       }
     }
 

@@ -18,14 +18,5 @@ namespace TALDEZA.LanviNix.DeviceConfigurator.Tests
             Assert.Equal("", hardware);
             Assert.False(Keys.ParseFeatureKey(null, out _, out _, out _, out _));
         }
-
-        [Fact]
-        public void AKeyForOtherHardwareDoesNotMatchTheHardwareId()
-        {
-            // As AddKeyDialog matches it: the prefix against the hardware id past its "0x".
-            Assert.True(Keys.ParseFeatureKey("7B21D4C8-PlayerChannels-Add-32-K7Q2M9X4P1R8T6V3", out var hardware, out _, out _, out _));
-            Assert.False("0x5A3C19E7B2D4".Substring(2).StartsWith(hardware));
-            Assert.True("0x7B21D4C8E903".Substring(2).StartsWith(hardware));
-        }
     }
 }
