@@ -161,8 +161,12 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             {
                 if (this.PartNumber == "Core 510i" || this.PartNumber == "I/O-510i")
                 {
-                    var opmoderesponse = await GetWebClient().DownloadStringTaskAsync(
-                    CommMethod.MakeUri("cgi-bin/operation_mode"));
+                    string opmoderesponse;
+                    using (var opmodeClient = GetWebClient())
+                    {
+                        opmoderesponse = await opmodeClient.DownloadStringTaskAsync(
+                        CommMethod.MakeUri("cgi-bin/operation_mode"));
+                    }
                     var opmode = opmoderesponse;
                     // chop off the trailing \r\n
                     opmode = opmode.Trim();
@@ -334,7 +338,16 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                     // The request asks for the opposite of the current state: lit sends
                     // "mode=off", unlit sends "mode=on".
                     uri.Query = isId ? "mode=off" : "mode=on";
-                    await wc.UploadStringTaskAsync(uri.Uri, "");
+                    try
+                    {
+                        await wc.UploadStringTaskAsync(uri.Uri, "");
+                    }
+                    catch
+                    {
+                        // A refused or failed request puts the shown state back.
+                        Status.IsId = isId;
+                        throw;
+                    }
                     // Writes the same value as the earlier flip and raises it again once the
                     // device has accepted the request.
                     Status.IsId = !isId;
@@ -357,7 +370,15 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                         data = "{ \"on\":false }";
                     }
 
-                    await wc.UploadStringTaskAsync(uri, data);
+                    try
+                    {
+                        await wc.UploadStringTaskAsync(uri, data);
+                    }
+                    catch
+                    {
+                        Status.IsId = isId;
+                        throw;
+                    }
                     Status.IsId = !isId;
                 }
             }
@@ -368,7 +389,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             using (WebClient wc = GetWebClient())
             {
                 var uri = CommMethod.MakeUri("/cgi-bin/feature_key_add");
-                string data = "key=" + key;
+                string data = "key=" + Uri.EscapeDataString(key);
                 wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                 string res = await wc.UploadStringTaskAsync(uri, "POST", data);
                 Console.WriteLine("AddFeatureKey res : '{0}'", res);
@@ -453,7 +474,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             WebClient wc;
             if ((wc = sender as WebClient) != null)
             {
-                wc.DownloadStringCompleted -= Wc_DownloadStringCompleted;
+                wc.UploadDataCompleted -= Wc_UploadDataCompleted;
                 wc.Dispose();
             }
         }
@@ -508,7 +529,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             WebClient wc;
             if ((wc = sender as WebClient) != null)
             {
-                wc.DownloadStringCompleted -= Wc_DownloadStringCompleted;
+                wc.DownloadDataCompleted -= Wc_DownloadDataCompleted;
                 wc.Dispose();
             }
         }

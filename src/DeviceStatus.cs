@@ -130,7 +130,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             var wc = sender as WebClient;
             if (wc != null)
             {
-                wc.DownloadStringCompleted -= wc_DownloadStringCompleted;
+                wc.DownloadDataCompleted -= wc_DownloadDataCompleted;
                 wc.Dispose();
                 wc = null;
             }
@@ -312,7 +312,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             set
             {
                 _Status = value;
-                OnPropertyChanged("Status");
+                OnPropertyChanged("StatusPretty");
                 OnPropertyChanged("StatusString");
             }
         }

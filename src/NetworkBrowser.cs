@@ -1,6 +1,7 @@
 using TALDEZA.LanviNix.Discovery;
 
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -72,18 +73,23 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             // The timer stays stopped during a pass so ticks cannot start overlapping passes;
             // UpdateDevices restarts it when the pass ends.
             _Timer.Stop();
-            Task.Factory.StartNew(() => UpdateDevices());
+            // The snapshot is taken here, on the dispatcher that adds and removes devices, so the
+            // pass iterates it while devices come and go.
+            var devices = Devices.ToList();
+            Task.Factory.StartNew(() => UpdateDevices(devices));
         }
 
-        private async Task UpdateDevices()
+        private async Task UpdateDevices(List<DeviceInfo> devices)
         {
-            // Iterate a snapshot because devices may be added or removed on the dispatcher while
-            // this pass awaits network replies.
-            foreach (var device in Devices.ToList())
+            foreach (var device in devices)
             {
                 await UpdateDevice(device);
             }
-            _Timer.Start();
+            // A pass that ends after Stop leaves the timer stopped.
+            if (_Started)
+            {
+                _Timer.Start();
+            }
         }
 
         private async Task UpdateDevice(DeviceInfo device)

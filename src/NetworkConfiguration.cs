@@ -297,7 +297,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         /// <summary>
         /// Writes the XML form read by FromStream. Address, netmask and default_route are written
         /// only in Static mode, default_route only when non-empty; routes are written in every
-        /// mode.
+        /// mode. A failed write is printed and thrown again, so no partial document is sent.
         /// </summary>
         public void ToStream(Stream stream)
         {
@@ -356,6 +356,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                throw;
             }
         }
 

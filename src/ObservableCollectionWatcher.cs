@@ -55,14 +55,14 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
 		private void _Collection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
-			// Items added later are hooked here, and removed ones unhooked, so each live item has
-			// one handler.
-			if (e.Action == NotifyCollectionChangedAction.Add)
+			// Items added or replaced in later are hooked here, and removed or replaced ones
+			// unhooked, so each live item has one handler.
+			if (e.NewItems != null)
 			{
 				foreach (var n in e.NewItems.OfType<INotifyPropertyChanged>())
 					n.PropertyChanged += item_PropertyChanged;
 			}
-			else if (e.Action == NotifyCollectionChangedAction.Remove)
+			if (e.OldItems != null)
 			{
 				foreach (var o in e.OldItems.OfType<INotifyPropertyChanged>())
 					o.PropertyChanged -= item_PropertyChanged;
@@ -73,10 +73,16 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 		}
 
 		/// <summary>
-		/// Any property change on any item counts as a change of the collection.
+		/// Any property change on any item counts as a change of the collection. A Reset (Clear)
+		/// names no items, so an item no longer in the collection is unhooked at its next change.
 		/// </summary>
 		private void item_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
+			if (_Collection == null || !_Collection.Contains((T)sender))
+			{
+				((T)sender).PropertyChanged -= item_PropertyChanged;
+				return;
+			}
 			if (CollectionChanged != null)
 				CollectionChanged(_Collection);
 		}

@@ -60,6 +60,19 @@ namespace TALDEZA.LanviNix.DeviceConfigurator.Tests
                 {
                     ioFrame.Start();
                 }
+
+                // A Stop that comes while a pass is polling keeps polling stopped once the pass ends.
+                var stopped = new TaskCompletionSource<bool>();
+                browser.Devices[0].PropertyChanged += (s, e) =>
+                {
+                    if (e.PropertyName == "Status")
+                        dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { browser.Stop(); stopped.TrySetResult(true); }));
+                };
+                await DevicesFixture.WaitUntil(() => stopped.Task.IsCompleted);
+                await Task.Delay(1500);
+                var statuses = browser.Devices.Select(d => d.Status).ToList();
+                await Task.Delay(5500);
+                Assert.True(statuses.SequenceEqual(browser.Devices.Select(d => d.Status)), "polled after Stop");
             }
             finally
             {

@@ -57,6 +57,22 @@ namespace TALDEZA.LanviNix.DeviceConfigurator.Tests
             config = Load();
             config.Interfaces[1].Routes.Add(new NetworkStaticRoute());
             Assert.True(config.IsNetDirty);
+
+            // A route replaced by index or cleared away no longer counts; the one put in its place does.
+            config = Load();
+            var routes = config.Interfaces[1].Routes;
+            var replaced = routes[0];
+            routes[0] = new NetworkStaticRoute();
+            config.IsNetDirty = false;
+            replaced.Gateway = "127.1.0.254";
+            Assert.False(config.IsNetDirty);
+            routes[0].Gateway = "127.1.0.254";
+            Assert.True(config.IsNetDirty);
+            var cleared = routes[0];
+            routes.Clear();
+            config.IsNetDirty = false;
+            cleared.Gateway = "127.1.0.1";
+            Assert.False(config.IsNetDirty);
         }
 
         [Fact]
@@ -75,6 +91,11 @@ namespace TALDEZA.LanviNix.DeviceConfigurator.Tests
             Assert.Equal("255.255.0.0", lanB["netmask"].InnerText);
             Assert.Null(lanB["default_route"]);
             Assert.Equal("127.1.0.1", lanB.SelectSingleNode("route/route").InnerText);
+
+            // A value that XML cannot hold fails the write instead of leaving a partial document.
+            var config = Load();
+            config.HostName = "core\u0001";
+            Assert.ThrowsAny<System.ArgumentException>(() => config.ToStream(new MemoryStream()));
         }
 
         [Fact]
