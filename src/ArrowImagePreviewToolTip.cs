@@ -18,6 +18,11 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         private Visual _adornerVisual;
         private Queue<BitmapImage> _imageStream;
 
+        /// <summary>
+        /// The frame drawn last, drawn again by a render that finds no new frame queued.
+        /// </summary>
+        private BitmapImage _lastFrame;
+
         private DispatcherTimer _timer = new DispatcherTimer();
 
         /// <summary>
@@ -143,6 +148,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             {
                 var image = new BitmapImage();
                 image.BeginInit();
+                // OnLoad decodes the image before the stream is disposed below.
+                image.CacheOption = BitmapCacheOption.OnLoad;
                 image.StreamSource = ms;
                 image.EndInit();
                 return image;
@@ -157,6 +164,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             (sender as BitmapImage).DownloadCompleted -= Bi_DownloadCompleted;
             (sender as BitmapImage).DownloadFailed -= Bi_DownloadFailed;
             _message = "No Preview";
+            Clear();
+            InvalidateVisual();
         }
 
         public void Clear()
@@ -164,6 +173,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             lock (_lock)
             {
                 _imageStream.Clear();
+                _lastFrame = null;
             }
         }
 
@@ -266,10 +276,11 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                     {
                         if (_imageStream.Count > 0)
                         {
-                            // Each render consumes one queued frame; with an empty queue only the
-                            // callout and message are drawn.
-                            tempBI = _imageStream.Dequeue();
+                            // Each render consumes one queued frame; with an empty queue the last
+                            // frame is drawn again, and with none only the callout and message.
+                            _lastFrame = _imageStream.Dequeue();
                         }
+                        tempBI = _lastFrame;
                     }
                     if (tempBI != null)
                     {

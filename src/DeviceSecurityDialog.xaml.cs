@@ -62,22 +62,33 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         {
             this.IsEnabled = false;
 			var uri = CommMethod.UriBuilder(@"cgi-bin/password_set");
-			uri.Query = string.Format("password1={0}&password2={1}",password, password);
+			uri.Query = string.Format("password1={0}&password2={1}", Uri.EscapeDataString(password), Uri.EscapeDataString(password));
 			var wc = new DigestAuthFixer(uri.Uri.GetLeftPart(UriPartial.Authority), "admin", CurrentPassword);
             var res = "";
+            // Only a request that went through reports success, so the caller adopts the password.
+            var set = false;
             try
             {
 				res = await wc.GrabResponse(uri.Uri.PathAndQuery);
+				set = true;
             }
             catch (DigestAuthFixer.NotDigestAuthException)
             {
-				using (var wc2 = new WebClient())
+				try
 				{
-					if (!string.IsNullOrEmpty(CurrentPassword))
+					using (var wc2 = new WebClient())
 					{
-						wc2.Credentials = new NetworkCredential("admin", CurrentPassword);
+						if (!string.IsNullOrEmpty(CurrentPassword))
+						{
+							wc2.Credentials = new NetworkCredential("admin", CurrentPassword);
+						}
+						res = await wc2.DownloadStringTaskAsync(uri.Uri);
+						set = true;
 					}
-					res = await wc2.DownloadStringTaskAsync(uri.Uri);
+				}
+				catch (Exception ex)
+				{
+					res = ex.Message;
 				}
             }
             catch (Exception ex)
@@ -87,7 +98,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             finally
             {
                 MessageBox.Show(res);
-                this.DialogResult = true;
+                this.DialogResult = set;
                 this.Close();
             }
         }
@@ -226,6 +237,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 					}
 
 					var wwwAuthenticateHeader = ex.Response.Headers["WWW-Authenticate"];
+					ex.Response.Dispose();
 					if (wwwAuthenticateHeader.StartsWith("Basic "))
 					{
 						// We don't do basic authentication.

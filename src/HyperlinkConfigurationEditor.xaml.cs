@@ -115,8 +115,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         private void OnDeviceInfoChange(DeviceInfo newInfo, DeviceInfo oldInfo)
         {
             // URL and name are recomputed only for a new device, a changed Id or a changed IP list
-            // (order matters); otherwise _url keeps its value.
-            if (oldInfo == null || (DeviceInfo.Id != oldInfo.Id) || !DeviceInfo.Ips.SequenceEqual(oldInfo.Ips))
+            // (order matters); otherwise, and when the device is cleared, _url keeps its value.
+            if (newInfo != null && (oldInfo == null || (DeviceInfo.Id != oldInfo.Id) || !DeviceInfo.Ips.SequenceEqual(oldInfo.Ips)))
             {
                 if (IsAbsoluteUrl(DeviceInfo.WebConfigurationAddress))
                 {

@@ -471,7 +471,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         {
             if (_imageRefreshTimer.Tag != null)
             {
-                (_imageRefreshTimer.Tag as DeviceInfo).RefreshImage();
+                // The tag holds the image; its device is the image's data context.
+                ((_imageRefreshTimer.Tag as Image)?.DataContext as DeviceInfo)?.RefreshImage();
             }
         }
 

@@ -378,7 +378,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
       var info = DeviceInfo;
       // When nothing is applied, Get() reloads the device, which discards unsent edits.
       if (!(await ShowDialog(info))) {
-        info.Get();
+        info?.Get();
       }
     }
 
@@ -423,24 +423,26 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
         var url = string.Format(surl, uri.IP);
         // Opens the device's peripheral security page in the browser when it answers with its
         // marker; otherwise falls back to the built-in security dialog.
-        if(PerphieralUrlExists(url)){
+        if(await PerphieralUrlExists(url)){
           System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url));
         } else {
           OnSecurity(sender, e);
         }
       }
-      catch(Exception) { }
+      catch(Exception ex) {
+        MessageBox.Show(String.Format("Peripheral Security Error : {0}", ex.Message), "Peripheral Security Error", MessageBoxButton.OK, MessageBoxImage.Error);
+      }
       e.Handled = true;
     }
 
     /// <summary>
     /// True only when the page downloads and contains "#8021"; any exception gives false.
     /// </summary>
-    private bool PerphieralUrlExists(string url) {
+    private async Task<bool> PerphieralUrlExists(string url) {
       bool result = false;
       try {
         using (WebClient webClient = new WebClient()) {
-          var content = webClient.DownloadString(url);
+          var content = await webClient.DownloadStringTaskAsync(url);
           //Is the page we get good?
           //"IP Peripheral Security" ==  #8021 (unique identifier for the webpage)
           if (content.Contains("#8021"))

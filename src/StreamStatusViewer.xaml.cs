@@ -31,7 +31,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
             this.IsVisibleChanged += (s, e) =>
                 {
-                    timer.IsEnabled = (this.Visibility == System.Windows.Visibility.Visible);
+                    // IsVisible is false too while a parent is hidden or the control is unloaded.
+                    timer.IsEnabled = this.IsVisible;
                 };
 
         }

@@ -103,7 +103,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         private async Task OnDeviceInfoChange(DeviceInfo oldInfo)
         {
             // Update the control if this is a new device (ID) or if IP list has changed
-            if (oldInfo == null || DeviceInfo.Id != oldInfo.Id || !DeviceInfo.Ips.SequenceEqual(oldInfo.Ips))
+            if (DeviceInfo != null && (oldInfo == null || DeviceInfo.Id != oldInfo.Id || !DeviceInfo.Ips.SequenceEqual(oldInfo.Ips)))
             {
                 await Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -154,7 +154,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         {
             DeviceInfo info = DeviceInfo;
             if (!await ShowDialog(info))
-                info.Get(); // Re-load configuration
+                info?.Get(); // Re-load configuration
         }
 
         // Property wrapper for the DeviceInfo dependency property
@@ -204,7 +204,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
         private void WebView_CertificateError(object sender, CertificateErrorEventArgs e)
         {
-            e.Continue();
+            // Reject the error certificate and stop loading target URL.
+            e.Cancel();
         }
 
         private void WebView_NewWindow(object sender, NewWindowEventArgs e)
@@ -230,6 +231,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         private void Runtime_Exception(object sender, EO.Base.ExceptionEventArgs e)
         {
             Console.Write(e.ErrorException.Message);
+            _webView?.Dispose();
             _webView = null;
             SetUpBrowser();
         }
@@ -518,8 +520,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                 var result = MessageBox.Show("Do you want to apply these changes?", "Apply Changes?", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
                 if (result == MessageBoxResult.Yes)
                 {
-                    SaveWeb();
-                    return true;
+                    // A failed save keeps the view open with its changes.
+                    return SaveWeb();
                 }
                 else if (result == MessageBoxResult.Cancel)
                     return false;

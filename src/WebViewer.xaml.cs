@@ -160,6 +160,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             if (_findSession != null)
             {
                 _findSession.Stop();
+                // Cleared so Ctrl+F can show the panel again.
+                _findSession = null;
             }
             findPanel.Visibility = Visibility.Collapsed;
         }
