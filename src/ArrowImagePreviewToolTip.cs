@@ -217,20 +217,20 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                 double triHeight = 50;
                 double triWidth = 40;
                 double visWidth = 640;
-                double visHeigth = 360;
+                double visHeight = 360;
                 // The box starts 50 to the right of the element and is centred on its top edge:
                 // delta = -180, so it spans -180 to 180 vertically.
-                double delta = -visHeigth * 0.5;
+                double delta = -visHeight * 0.5;
                 double baseX = width + triHeight;
-                double baseY = delta + visHeigth * 0.5;
-                bool nearBottom = (myPoint.Y + visHeigth * 0.5 > winHeight);
-                bool nearTop = (myPoint.Y - visHeigth * 0.5 < 30);
+                double baseY = delta + visHeight * 0.5;
+                bool nearBottom = (myPoint.Y + visHeight * 0.5 > winHeight);
+                bool nearTop = (myPoint.Y - visHeight * 0.5 < 30);
                 if (nearBottom)
                 {
                     // Box is shifted up by the overflow and the arrow base by 15% of it; with a
                     // window 800 high (limit 740) and Y = 700, the overflow is 140 and the box top
                     // moves to -320.
-                    double verticalDelta = (myPoint.Y + visHeigth * 0.5) - (winHeight);
+                    double verticalDelta = (myPoint.Y + visHeight * 0.5) - (winHeight);
                     delta -= verticalDelta;
                     baseY -= verticalDelta * 0.15;
                 }
@@ -238,7 +238,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                 {
                     // With Y = 100 the shift is |100 - 180| + 60 = 140, so the box top moves to
                     // -40.
-                    double verticalDelta = Math.Abs(myPoint.Y - visHeigth * 0.5) + 60;
+                    double verticalDelta = Math.Abs(myPoint.Y - visHeight * 0.5) + 60;
                     delta += verticalDelta;
                     baseY += verticalDelta * 0.15;
                 }
@@ -247,10 +247,10 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                 Point s2 = new Point(baseX, baseY - (triWidth * 0.5));
                 Point v = new Point(baseX, delta);
                 Point q = new Point(baseX + visWidth, delta);
-                Point p = new Point(baseX + visWidth, delta + visHeigth);
-                Point t = new Point(baseX, delta + visHeigth);
+                Point p = new Point(baseX + visWidth, delta + visHeight);
+                Point t = new Point(baseX, delta + visHeight);
 
-                LineSegment[] ArrowSegments = {
+                LineSegment[] arrowSegments = {
                     new LineSegment(s2, true),
                     new LineSegment(v, true),
                     new LineSegment(q, true),
@@ -259,9 +259,9 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                     new LineSegment(s1, true)
                 };
 
-                PathFigure ArrowfSegment = new PathFigure(s0, ArrowSegments, true);
-                PathGeometry Arrowgeometry = new PathGeometry(new PathFigure[] { ArrowfSegment });
-                drawingContext.DrawGeometry((SolidColorBrush)new BrushConverter().ConvertFrom("#DD000000"), null, Arrowgeometry);
+                PathFigure arrowFigure = new PathFigure(s0, arrowSegments, true);
+                PathGeometry arrowGeometry = new PathGeometry(new PathFigure[] { arrowFigure });
+                drawingContext.DrawGeometry((SolidColorBrush)new BrushConverter().ConvertFrom("#DD000000"), null, arrowGeometry);
                 if (!string.IsNullOrEmpty(_message))
                 {
                     FormattedText txt = new FormattedText(_message, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,

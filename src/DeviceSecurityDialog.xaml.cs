@@ -30,7 +30,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             set { SetValue(ErrorProperty, value); }
         }
 
-		public static DependencyProperty CommMethodProperty = DependencyProperty.Register("IpAddress", typeof(Discovery.CommunicationMethod), typeof(DeviceSecurityDialog));
+		public static DependencyProperty CommMethodProperty = DependencyProperty.Register("CommMethod", typeof(Discovery.CommunicationMethod), typeof(DeviceSecurityDialog));
 		public Discovery.CommunicationMethod CommMethod
 		{
             get { return (Discovery.CommunicationMethod)GetValue(CommMethodProperty); }

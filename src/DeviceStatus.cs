@@ -305,13 +305,13 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             }
         }
 
-        string _Status; 
+        string _StatusPretty;
         public string StatusPretty
         {
-            get { return _Status; }
+            get { return _StatusPretty; }
             set
             {
-                _Status = value;
+                _StatusPretty = value;
                 OnPropertyChanged("StatusPretty");
                 OnPropertyChanged("StatusString");
             }

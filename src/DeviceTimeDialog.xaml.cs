@@ -11,7 +11,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
     public partial class DeviceTimeDialog : Window
     {
         public static DependencyProperty CommMethodProperty = 
-			DependencyProperty.Register("IpAddress", typeof(Discovery.CommunicationMethod), 
+			DependencyProperty.Register("CommMethod", typeof(Discovery.CommunicationMethod), 
 			typeof(DeviceTimeDialog), new PropertyMetadata(OnCommMethodChanged));
         public static DependencyProperty DateProperty = DependencyProperty.Register("Date", typeof(DateTime), typeof(DeviceTimeDialog));
         public static DependencyProperty MonthDateProperty = DependencyProperty.Register("MonthDate", typeof(DateTime), typeof(DeviceTimeDialog));

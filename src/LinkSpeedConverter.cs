@@ -18,17 +18,17 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             {
 
 
-                var DeviceInterfaces = values[0] as ObservableCollection<DeviceInterface>;
+                var deviceInterfaces = values[0] as ObservableCollection<DeviceInterface>;
                 var current = values[1] as Interface;
 
-                if (DeviceInterfaces == null || current == null)
+                if (deviceInterfaces == null || current == null)
                     return "";
 
-                var linkspeed = DeviceInterfaces.Where(x => x.Name == current.Name).FirstOrDefault();
+                var deviceInterface = deviceInterfaces.Where(x => x.Name == current.Name).FirstOrDefault();
 
                 // A speed of "0" is treated as no link and shown as an empty string.
-                if (linkspeed != null && linkspeed.LinkSpeed != "0")
-                    return linkspeed.LinkSpeed;
+                if (deviceInterface != null && deviceInterface.LinkSpeed != "0")
+                    return deviceInterface.LinkSpeed;
             }
             catch (Exception)
             {

@@ -28,9 +28,9 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         private DispatcherTimer _Timer;
         private bool _Started = false;
 
-        public NetworkBrowser(Dispatcher Dispatcher)
+        public NetworkBrowser(Dispatcher dispatcher)
         {
-            _Dispatcher = Dispatcher;
+            _Dispatcher = dispatcher;
         }
 
         public void Start()
@@ -41,13 +41,13 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             {
                 _Started = true;
                 _Timer = new DispatcherTimer(DispatcherPriority.Normal, _Dispatcher) { Interval = TimeSpan.FromSeconds(5) };
-                _Timer.Tick += Dt_Tick;
+                _Timer.Tick += _Timer_Tick;
                 _Timer.Start();
                 ServiceBrowser.Singleton.PeripheralDiscoveryCountIncrement();
                 // The handler is attached before the current services are copied in, so a service
                 // reported by both paths reaches AddService twice and is dropped there as a
                 // duplicate.
-                ServiceBrowser.Singleton.ServiceChanged += new ServiceBrowser.ServiceChangedHandler(_Browser_ServiceChanged);
+                ServiceBrowser.Singleton.ServiceChanged += new ServiceBrowser.ServiceChangedHandler(ServiceBrowser_ServiceChanged);
                 foreach (var s in ServiceBrowser.Singleton.CurrentServices)
                 {
                     AddService(s);
@@ -60,7 +60,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         /// Discovery events are handed to the dispatcher so that Devices, which views bind to, is
         /// changed on that thread.
         /// </summary>
-        private void _Browser_ServiceChanged(object sender, ServiceChangeEventArgs e)
+        private void ServiceBrowser_ServiceChanged(object sender, ServiceChangeEventArgs e)
         {
             this._Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -68,7 +68,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             }));
         }
 
-        private void Dt_Tick(object sender, EventArgs e)
+        private void _Timer_Tick(object sender, EventArgs e)
         {
             // The timer stays stopped during a pass so ticks cannot start overlapping passes;
             // UpdateDevices restarts it when the pass ends.
@@ -411,7 +411,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                 ServiceBrowser.Singleton.PeripheralDiscoveryCountDecrement();
                 // A new delegate instance still detaches the earlier one, because delegates
                 // compare equal by target and method.
-                ServiceBrowser.Singleton.ServiceChanged -= new ServiceBrowser.ServiceChangedHandler(_Browser_ServiceChanged);
+                ServiceBrowser.Singleton.ServiceChanged -= new ServiceBrowser.ServiceChangedHandler(ServiceBrowser_ServiceChanged);
                 _Timer?.Stop();
                 ServiceBrowser.Singleton.StopWSDiscovery();
                 _Started = false;

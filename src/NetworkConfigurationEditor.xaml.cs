@@ -384,7 +384,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
 
     #endregion DependencyProperties
 
-    #region NotifyPropertyChanged Impementation ...
+    #region NotifyPropertyChanged Implementation ...
 
     public event PropertyChangedEventHandler PropertyChanged;
 
@@ -393,7 +393,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
         PropertyChanged(this, new PropertyChangedEventArgs(property));
       }
     }
-    #endregion NotifyPropertyChanged Impementation
+    #endregion NotifyPropertyChanged Implementation
 
     private void Open_Webpage_Click(object sender, RequestNavigateEventArgs e) {
       try {
@@ -418,12 +418,12 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
 
     private async void OnPeripheralSecurityClick(object sender, RoutedEventArgs e) {
       try {
-        var surl = "http://{0}/#8021";
-        var uri = await Discovery.Util.BestCommunicationMethodAsync(DeviceInfo.Ips, DeviceInfo.HasSecureWebServer);
-        var url = string.Format(surl, uri.IP);
+        var urlFormat = "http://{0}/#8021";
+        var commMethod = await Discovery.Util.BestCommunicationMethodAsync(DeviceInfo.Ips, DeviceInfo.HasSecureWebServer);
+        var url = string.Format(urlFormat, commMethod.IP);
         // Opens the device's peripheral security page in the browser when it answers with its
         // marker; otherwise falls back to the built-in security dialog.
-        if(await PerphieralUrlExists(url)){
+        if(await PeripheralUrlExists(url)){
           System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url));
         } else {
           OnSecurity(sender, e);
@@ -438,7 +438,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
     /// <summary>
     /// True only when the page downloads and contains "#8021"; any exception gives false.
     /// </summary>
-    private async Task<bool> PerphieralUrlExists(string url) {
+    private async Task<bool> PeripheralUrlExists(string url) {
       bool result = false;
       try {
         using (WebClient webClient = new WebClient()) {

@@ -20,11 +20,11 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         /// <summary>
         /// A null or empty prompt keeps the default title text.
         /// </summary>
-        public WebAuthenticationDialog(string p) : this()
+        public WebAuthenticationDialog(string title) : this()
         {
-            if (!string.IsNullOrEmpty(p))
+            if (!string.IsNullOrEmpty(title))
             {
-                txtTitle.Text = p;
+                txtTitle.Text = title;
             }
         }
 

@@ -88,7 +88,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             return false;
         }
 
-        private string asdf(DeviceInfo info)
+        private string DescribeDirtyState(DeviceInfo info)
         {
             if (info == null)
                 return "null";
@@ -310,12 +310,12 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                 {
                     idString = DeviceInfo.Id;
                 }
-                WebAuthenticationDialog pc = new WebAuthenticationDialog(idString);
-                pc.Owner = Application.Current.MainWindow;
-                if (pc.ShowDialog() == true)
+                WebAuthenticationDialog dialog = new WebAuthenticationDialog(idString);
+                dialog.Owner = Application.Current.MainWindow;
+                if (dialog.ShowDialog() == true)
                 {
-                    _user = pc.Username;
-                    _password = pc.Password;
+                    _user = dialog.Username;
+                    _password = dialog.Password;
                     e.Continue(_user, _password);
                 }
             }
@@ -432,11 +432,11 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         private void OnTime(object sender, RoutedEventArgs e)
         {
 
-            DeviceTimeDialog pc = new DeviceTimeDialog();
-            pc.Owner = Window.GetWindow(this);
-            pc.Password = DeviceInfo.Password;
-            pc.CommMethod = DeviceInfo.CommMethod;
-            pc.ShowDialog();
+            DeviceTimeDialog dialog = new DeviceTimeDialog();
+            dialog.Owner = Window.GetWindow(this);
+            dialog.Password = DeviceInfo.Password;
+            dialog.CommMethod = DeviceInfo.CommMethod;
+            dialog.ShowDialog();
             e.Handled = true;
         }
 

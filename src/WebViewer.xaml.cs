@@ -41,7 +41,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         public WebViewer()
         {
             InitializeComponent();
-            Closed += HelpViewer_Closed;
+            Closed += WebViewer_Closed;
             webView.NewWindow += WebView_NewWindow;
             webView.CertificateError += WebView_CertificateError;
             // Replace the default context menu
@@ -127,16 +127,16 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             }
             else
             {
-                WebViewer helpWindow = new WebViewer();
-                helpWindow.Title = e.TargetUrl;
-                helpWindow.ID = e.TargetUrl;
-                helpWindow.NavigateToAddress = e.TargetUrl;
-                helpWindow.MinWidth = 640;
-                helpWindow.MinHeight = 480;
-                helpWindow.WindowState = WindowState.Maximized;
-                helpWindow.Name = "WebViewerNewWindow";
-                helpWindow.Show();
-                NewBrowserWindowOpened?.Invoke(this, new NewBrowserWindowOpenedEventArgs(helpWindow));
+                WebViewer newWindow = new WebViewer();
+                newWindow.Title = e.TargetUrl;
+                newWindow.ID = e.TargetUrl;
+                newWindow.NavigateToAddress = e.TargetUrl;
+                newWindow.MinWidth = 640;
+                newWindow.MinHeight = 480;
+                newWindow.WindowState = WindowState.Maximized;
+                newWindow.Name = "WebViewerNewWindow";
+                newWindow.Show();
+                NewBrowserWindowOpened?.Invoke(this, new NewBrowserWindowOpenedEventArgs(newWindow));
             }
             // Declining in both branches keeps the control from opening its own popup.
             e.Accepted = false;
@@ -145,7 +145,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         /// <summary>
         /// Handlers are detached and the view disposed; webView is null afterwards.
         /// </summary>
-        private void HelpViewer_Closed(object sender, EventArgs e)
+        private void WebViewer_Closed(object sender, EventArgs e)
         {
             webView.NewWindow -= WebView_NewWindow;
             webView.CertificateError -= WebView_CertificateError;
