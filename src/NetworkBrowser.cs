@@ -112,7 +112,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
                 if (device.CommMethod.IsValid)
                 {
-                    if (device.DeviceType == 0
+                    if (device.DeviceType == DeviceType.Core
                         || device.DeviceType == DeviceType.IOFrame
                         || device.DeviceType == DeviceType.IOFrame8S
                         || device.DeviceType == DeviceType.IO510i)

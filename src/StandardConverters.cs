@@ -24,11 +24,11 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
 
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
       if (IsInverted) {
-        // Back-conversion yields the raw enum values 1 and 0 rather than named members;
-        // non-inverted, true becomes 1.
-        return (InterfaceMode)((bool)value ? 0 : 1);
+        // Back-conversion yields Auto for an enabled interface and Off otherwise; a Static mode
+        // is not restored.
+        return (bool)value ? InterfaceMode.Off : InterfaceMode.Auto;
       } else {
-        return (InterfaceMode)((bool)value ? 1 : 0);
+        return (bool)value ? InterfaceMode.Auto : InterfaceMode.Off;
       }
     }
   }

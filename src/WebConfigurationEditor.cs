@@ -194,12 +194,12 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         private void _webView_BeforeContextMenu(object sender, BeforeContextMenuEventArgs e)
         {
             e.Menu.Items.Clear();
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Refresh", 102));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Forward", 101));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Back", 100));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Cut", 112));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Copy", 113));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Paste", 114));
+            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Refresh", WebViewer.RefreshCommandId));
+            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Forward", WebViewer.ForwardCommandId));
+            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Back", WebViewer.BackCommandId));
+            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Cut", WebViewer.CutCommandId));
+            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Copy", WebViewer.CopyCommandId));
+            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Paste", WebViewer.PasteCommandId));
         }
 
         private void WebView_CertificateError(object sender, CertificateErrorEventArgs e)
