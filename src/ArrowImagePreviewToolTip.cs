@@ -104,7 +104,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             _message = "Loading...";
             if (_deviceInfo != null && _deviceInfo.CommMethod.IsValid)
             {
-                BitmapImage bi = new BitmapImage();
+                BitmapImage bi = null;
                 try
                 {
                     bi = new BitmapImage();
@@ -136,7 +136,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                     InvalidateVisual();
                 }
             }
-            if (_timer != null & _isRunning)
+            if (_timer != null && _isRunning)
             {
                 _timer.Start();
             }

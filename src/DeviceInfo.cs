@@ -156,7 +156,6 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
         public async Task GetFeatures()
         {
-            XmlDocument doc = new XmlDocument();
             if (HasOperationMode)
             {
                 if (this.PartNumber == "Core 510i" || this.PartNumber == "I/O-510i")
@@ -167,9 +166,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                         opmoderesponse = await opmodeClient.DownloadStringTaskAsync(
                         CommMethod.MakeUri("cgi-bin/operation_mode"));
                     }
-                    var opmode = opmoderesponse;
                     // chop off the trailing \r\n
-                    opmode = opmode.Trim();
+                    var opmode = opmoderesponse.Trim();
 
                     // FirstOrDefault returns null when no entry's Value equals the reply, and the
                     // setter then leaves OperationMode unchanged.
@@ -190,10 +188,9 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             }
             WebClient wc = GetWebClient();
             wc.DownloadStringCompleted += Wc_DownloadStringCompleted;
-            var str = await wc.DownloadStringTaskAsync(CommMethod.MakeUri("cgi-bin/hardware_id"));
-            HardwareId = str;
+            HardwareId = await wc.DownloadStringTaskAsync(CommMethod.MakeUri("cgi-bin/hardware_id"));
 
-            doc = new XmlDocument();
+            var doc = new XmlDocument();
             var uri = CommMethod.MakeUri("cgi-bin/feature_keys_xml");
             using (MemoryStream ms = new MemoryStream(await wc.DownloadDataTaskAsync(uri)))
             {

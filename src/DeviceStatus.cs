@@ -104,7 +104,6 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 			{
 				wc.DownloadStringCompleted -= wc_DownloadStringCompleted;
 				wc.Dispose();
-				wc = null;
 			}
 		}
 
@@ -132,7 +131,6 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             {
                 wc.DownloadDataCompleted -= wc_DownloadDataCompleted;
                 wc.Dispose();
-                wc = null;
             }
         }
 
@@ -165,8 +163,8 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 				Uri uri = commMethod.MakeUri("index.html");
 				using (var wc = new WebClient())
 				{
-					wc.DownloadStringCompleted += new DownloadStringCompletedEventHandler(wc_DownloadStringCompleted);
-					var result = await wc.DownloadStringTaskAsync(uri);
+					wc.DownloadStringCompleted += wc_DownloadStringCompleted;
+					await wc.DownloadStringTaskAsync(uri);
 				}
 			}
 			catch (Exception)

@@ -206,8 +206,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         /// </summary>
         private static string GetInnerText(XmlNode src, string xpath)
         {
-            var child = src.SelectSingleNode(xpath);
-            var e = child as XmlElement;
+            var e = src.SelectSingleNode(xpath) as XmlElement;
             if (e != null)
             {
                 return e.InnerText;

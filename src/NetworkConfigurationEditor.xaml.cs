@@ -246,7 +246,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
     }
 
     private void _Password_KeyDown(object sender, KeyEventArgs e) {
-      if (e.Key == Key.Return || e.Key == Key.Return) {
+      if (e.Key == Key.Return) {
         // The handler ignores its sender and args, so passing nulls is fine.
         PasswordButton_Click(null, null);
         e.Handled = true;
@@ -360,7 +360,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator {
     /// throws, the dirty flags stay set.
     /// </summary>
     private async Task<bool> ShowDialog(DeviceInfo info) {
-      if (info != null && info != null) {
+      if (info != null) {
         if (info.NetworkConfig.IsNetDirty || info.NetworkConfig.IsNameDirty || info.IsOperationModeDirty) {
           if (MessageBox.Show(GetApplyWarningMessage(info), "Apply Changes?", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes) {
             await info.Send();

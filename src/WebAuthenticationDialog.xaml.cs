@@ -76,7 +76,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
         private void pass_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 if (Validate())
                 {

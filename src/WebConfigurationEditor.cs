@@ -47,7 +47,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         // A route has been deleted, so delete it from the list
         private void OnRouteDelete(object sender, RoutedEventArgs e)
         {
-            if (sender is ListBox rl && (sender as FrameworkElement).DataContext is Interface iface)
+            if (sender is ListBox rl && rl.DataContext is Interface iface)
             {
                 var deleting = rl.SelectedItems.OfType<NetworkStaticRoute>().ToArray();
 
@@ -76,11 +76,11 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         // Ask the user to confirm a device configuration update
         async Task<bool> ShowDialog(DeviceInfo info)
         {
-            if (info != null && info is DeviceInfo dev_info && (dev_info.NetworkConfig.IsNetDirty || dev_info.NetworkConfig.IsNameDirty) &&
+            if (info != null && (info.NetworkConfig.IsNetDirty || info.NetworkConfig.IsNameDirty) &&
                 MessageBox.Show(GetApplyWarningMessage(info), "Apply Changes?", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
             {
-                dev_info.NetworkConfig.IsNetDirty = false;
-                dev_info.NetworkConfig.IsNameDirty = false;
+                info.NetworkConfig.IsNetDirty = false;
+                info.NetworkConfig.IsNameDirty = false;
                 await info.Send();
                 return true;
             }
@@ -337,16 +337,14 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
 
         public bool SaveWeb()
         {
-            bool save = false;
             try
             {
                 return (bool)eob.WebView.EvalScript("save();");
             }
             catch (Exception e)
             {
-                save = false;
+                return false;
             }
-            return save;
         }
 
         bool _ConfigRequestOutstanding = false;
@@ -456,7 +454,7 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
                             }
 
                             Uri url = DeviceInfo.CommMethod.MakeUri("cgi-bin/device-reboot");
-                            var txt = await wc.DownloadStringTaskAsync(url);
+                            await wc.DownloadStringTaskAsync(url);
                         }
                     }
                     catch (Exception ex)
