@@ -22,14 +22,14 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             
             if (deviceType == DeviceType.Core)
             {
-                System.Version osVersion, _testVersion;
+                System.Version osVersion, parsedTestVersion;
                 if (!string.IsNullOrEmpty(osVersionString) && !string.IsNullOrEmpty(testVersion)
                     && System.Version.TryParse(osVersionString, out osVersion)
-                    && System.Version.TryParse(testVersion, out _testVersion))
+                    && System.Version.TryParse(testVersion, out parsedTestVersion))
                 {
                     // Example: OS "1.2" with parameter "2.0" gives true; "2.0" against "2.0" gives
                     // false.
-                    if (osVersion < _testVersion)
+                    if (osVersion < parsedTestVersion)
                         return true;
                     else
                         return false;
