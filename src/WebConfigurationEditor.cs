@@ -183,23 +183,12 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             _webView.AfterReceiveHeaders += _webView_AfterReceiveHeaders;
             _webView.NewWindow += WebView_NewWindow;
             _webView.CertificateError += WebView_CertificateError;
-            _webView.BeforeContextMenu += _webView_BeforeContextMenu;
+            _webView.BeforeContextMenu += WebViewer.WebView_BeforeContextMenu;
             this.eob.WebView = _webView;
             eob.WebView.ConsoleMessage += new ConsoleMessageHandler(WebView_ConsoleMessage);
             eob.WebView.NeedCredentials += new NeedCredentialsHandler(wb_NeedCredentials);
 
             _webView.CustomUserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/49.0.2623.28 Safari/537.36 QSChrome/" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-        }
-
-        private void _webView_BeforeContextMenu(object sender, BeforeContextMenuEventArgs e)
-        {
-            e.Menu.Items.Clear();
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Refresh", WebViewer.RefreshCommandId));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Forward", WebViewer.ForwardCommandId));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Back", WebViewer.BackCommandId));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Cut", WebViewer.CutCommandId));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Copy", WebViewer.CopyCommandId));
-            e.Menu.Items.Add(new EO.WebBrowser.MenuItem("Paste", WebViewer.PasteCommandId));
         }
 
         private void WebView_CertificateError(object sender, CertificateErrorEventArgs e)

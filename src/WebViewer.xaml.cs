@@ -14,12 +14,12 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
         /// <summary>
         /// Command ids given to the custom context menu items.
         /// </summary>
-        internal const int BackCommandId = 100;
-        internal const int ForwardCommandId = 101;
-        internal const int RefreshCommandId = 102;
-        internal const int CutCommandId = 112;
-        internal const int CopyCommandId = 113;
-        internal const int PasteCommandId = 114;
+        private const int BackCommandId = 100;
+        private const int ForwardCommandId = 101;
+        private const int RefreshCommandId = 102;
+        private const int CutCommandId = 112;
+        private const int CopyCommandId = 113;
+        private const int PasteCommandId = 114;
 
         /// <summary>
         /// Id returned for the registered Find command; WebView_Command compares against it.
@@ -58,7 +58,10 @@ namespace TALDEZA.LanviNix.DeviceConfigurator
             this.Loaded += new RoutedEventHandler(WebViewer_Loaded);
         }
 
-        void WebView_BeforeContextMenu(object sender, BeforeContextMenuEventArgs e)
+        /// <summary>
+        /// Also the web configuration editor's context menu.
+        /// </summary>
+        internal static void WebView_BeforeContextMenu(object sender, BeforeContextMenuEventArgs e)
         {
             // Clear built-in items.
             e.Menu.Items.Clear();
